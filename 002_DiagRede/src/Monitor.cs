@@ -129,7 +129,7 @@ namespace DiagRede
                 RedeInicial = Rede.Estado();
 
                 Avisar("Verificando a rota de saída para a internet...");
-                Rota = Rede.Rota("8.8.8.8", 4);
+                Rota = Rede.Rota(Pastas.Config("AlvoInternet2", "8.8.8.8"), 4);
                 File.WriteAllText(Path.Combine(Pasta, "rede.txt"), Diagnosticos.TextoRede(RedeInicial, Rota, Rede.EhAdmin()), Encoding.UTF8);
 
                 if (FazerVarredura && RedeInicial != null)
@@ -281,10 +281,10 @@ namespace DiagRede
 
             // A missing gateway gives a null result, which the classification treats as no reply.
             var tGw = Task.Run(() => gw == null ? (int?)null : Rede.Ping1(gw, 1000));
-            var t11 = Task.Run(() => Rede.Ping1("1.1.1.1", 1000));
-            var t88 = Task.Run(() => Rede.Ping1("8.8.8.8", 1000));
-            var c11 = Task.Run(() => Rede.Tcp1("1.1.1.1", 443, 3000));
-            var c88 = Task.Run(() => Rede.Tcp1("8.8.8.8", 443, 3000));
+            var t11 = Task.Run(() => Rede.Ping1(Pastas.Config("AlvoInternet1", "1.1.1.1"), 1000));
+            var t88 = Task.Run(() => Rede.Ping1(Pastas.Config("AlvoInternet2", "8.8.8.8"), 1000));
+            var c11 = Task.Run(() => Rede.Tcp1(Pastas.Config("AlvoInternet1", "1.1.1.1"), 443, 3000));
+            var c88 = Task.Run(() => Rede.Tcp1(Pastas.Config("AlvoInternet2", "8.8.8.8"), 443, 3000));
             // Written inside the DNS task and read only after WaitAll, which is what makes the
             // later read see the value.
             string resp = null;
@@ -298,7 +298,7 @@ namespace DiagRede
                 return t;
             });
             // IPv6: as vezes o gateway abre IPv4 e trava o IPv6. Essa conexao mostra isso.
-            var c6 = Task.Run(() => tem6 ? Rede.Tcp1("2606:4700:4700::1111", 443, 3000) : (int?)null);
+            var c6 = Task.Run(() => tem6 ? Rede.Tcp1(Pastas.Config("AlvoIPv6", "2606:4700:4700::1111"), 443, 3000) : (int?)null);
 
             Task.WaitAll(tGw, t11, t88, tDns, c11, c88, c6);
             a.PingGw = tGw.Result;

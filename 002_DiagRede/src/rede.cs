@@ -391,7 +391,15 @@ namespace DiagRede
         public static List<string> Eventos(int dias)
         {
             var lista = new List<string>();
-            try
+            // The log's types are only touched inside LerEventos, so where they don't exist (Mono)
+            // the failure to load them also lands in this catch.
+            try { LerEventos(dias, lista); }
+            catch (Exception ex) { lista.Add("(não foi possível ler o log de eventos: " + ex.Message + ")"); }
+            return lista;
+        }
+
+        static void LerEventos(int dias, List<string> lista)
+        {
             {
                 // The window is in milliseconds, so dias = 7 gives 604800000; long arithmetic
                 // avoids int overflow past 24 days.
@@ -414,8 +422,6 @@ namespace DiagRede
                     }
                 }
             }
-            catch (Exception ex) { lista.Add("(não foi possível ler o log de eventos: " + ex.Message + ")"); }
-            return lista;
         }
     }
 }
