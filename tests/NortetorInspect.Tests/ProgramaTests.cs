@@ -59,7 +59,7 @@ namespace NortetorInspect.Tests
             string h = File.ReadAllText(Path.Combine(d, "relatorio.html"));
             Assert.Contains("<h1>Sal&#227;o &amp; telhado</h1>", h);
             Assert.Contains("pi &lt;casa&gt;", h);
-            Assert.Contains("A saída usa CGNAT", h);
+            Assert.Contains("usa CGNAT (IP 100.64.x do provedor)", h);
             Assert.Contains("falta de energia neste PC", h);
             Assert.Contains("<svg", h);
         }

@@ -54,11 +54,11 @@ namespace NortetorInspect.Tests
         // config.ini of the tests' Raiz: probes pointed at the test network's router
         public static void Config(params string[] linhas)
         {
-            var l = new System.Collections.Generic.List<string> {
+            // the first line of a key wins: the test's own lines come first
+            var l = new System.Collections.Generic.List<string>(linhas) {
                 "AlvoInternet1=" + (Environment.GetEnvironmentVariable("REDE_ALVO1") ?? "127.0.0.1"),
                 "AlvoInternet2=" + (Environment.GetEnvironmentVariable("REDE_ALVO2") ?? "127.0.0.1"),
                 "AlvoIPv6=::1" };
-            l.AddRange(linhas);
             File.WriteAllLines(ArquivoConfig, l.ToArray(), Encoding.UTF8);
         }
 
