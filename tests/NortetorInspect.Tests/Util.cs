@@ -27,6 +27,35 @@ namespace NortetorInspect.Tests
 
         public static string Exe { get { return Programa.Location; } }
 
+        // Runs acao on a thread with a message loop and closes each dialog it opens; returns their texts.
+        public static System.Collections.Generic.List<string> FecharDialogos(Action acao)
+        {
+            var textos = new System.Collections.Generic.List<string>();
+            Exception erro = null;
+            var t = new Thread(() =>
+            {
+                var timer = new System.Windows.Forms.Timer { Interval = 300 };
+                timer.Tick += delegate
+                {
+                    foreach (System.Windows.Forms.Form f in new System.Collections.ArrayList(System.Windows.Forms.Application.OpenForms))
+                    {
+                        string texto = f.Text;
+                        foreach (System.Windows.Forms.Control c in f.Controls) texto += "\n" + c.Text;
+                        textos.Add(texto);
+                        f.Close();
+                    }
+                };
+                timer.Start();
+                try { acao(); } catch (Exception ex) { erro = ex; }
+                timer.Dispose();
+            });
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            t.Join();
+            if (erro != null) throw new Exception("falhou com diálogos: " + string.Join(" | ", textos), erro);
+            return textos;
+        }
+
         public static int Processo(string exe, string args, out string saida, string pasta = null)
         {
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
