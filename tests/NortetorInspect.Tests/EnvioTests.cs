@@ -33,7 +33,7 @@ namespace NortetorInspect.Tests
                 string saida;
                 Assert.Equal(1, Util.Processo(Util.Exe, "--nortetor " + ia.Url + " errado", out saida));
                 Assert.Equal("Não configurado: Token inválido ou revogado.", saida.Trim());
-                Assert.False(EnvioNortetor.Configurado);
+                Assert.Equal("", Pastas.Config("NortetorUrl", ""));
                 Assert.Equal(0, Util.Processo(Util.Exe, "--nortetor " + ia.Url + "/ " + ia.Token, out saida));
                 Assert.Equal("Conectado ao NORTETOR IA (NORTETOR IA (stand-in)). Configuração salva.", saida.Trim());
                 Assert.Equal(ia.Url, EnvioNortetor.Url);
@@ -77,7 +77,8 @@ namespace NortetorInspect.Tests
         [Fact]
         public void ConfigurarAgenteGravaNaMaquina()
         {
-            string saida;
+            string saida, arq = Path.Combine(Pastas.RaizMaquina, "config-servico.ini");
+            string antes = File.Exists(arq) ? File.ReadAllText(arq) : null;
             var avisos = Util.FecharDialogos(() => Assert.Equal(0, Util.Rodar(out saida, "--configurar-agente", "http://127.0.0.1:9/", "tok-maquina")));
             try
             {
@@ -85,7 +86,11 @@ namespace NortetorInspect.Tests
                 Assert.Equal("http://127.0.0.1:9", Pastas.ConfigMaquina("NortetorUrl", ""));
                 Assert.Equal("tok-maquina", EnvioNortetor.Token);
             }
-            finally { EnvioNortetor.ModoServico = false; }
+            finally
+            {
+                EnvioNortetor.ModoServico = false;
+                if (antes == null) File.Delete(arq); else File.WriteAllText(arq, antes);
+            }
         }
 
         [Fact]
