@@ -8,10 +8,11 @@ raiz=$PWD
 dotnet build -c Release tests/NortetorInspect.Tests/NortetorInspect.Tests.csproj -v q -nologo || exit 1
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 estado=$(mktemp -d)
+runner=$(readlink -f "$runner")
 log="$estado/saida.txt"
 PATH="$raiz/stubs/bin:$PATH" LD_LIBRARY_PATH="$raiz/bin" SC_ARQUIVO="$estado/sc.json" SCHTASKS_ARQUIVO="$estado/schtasks.json" \
   bash stubs/rede-teste.sh xvfb-run -a -s "-screen 0 1024x768x24" \
-  mono "$runner" tests/NortetorInspect.Tests/bin/NortetorInspect.Tests.dll -noshadow -parallel none "$@" 2>&1 | tee "$log"
+  bash -c 'cd "$0" && exec "$@"' "$estado" mono "$runner" "$raiz/tests/NortetorInspect.Tests/bin/NortetorInspect.Tests.dll" -noshadow -parallel none "$@" 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
 resumo=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" "$log" | tail -n 1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$resumo"); erros=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$resumo")
