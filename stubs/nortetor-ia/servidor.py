@@ -169,5 +169,6 @@ if __name__ == "__main__":
     p.add_argument("--agente-exe")
     A = p.parse_args()
     os.makedirs(A.pasta, exist_ok=True)
+    servidor = ThreadingHTTPServer(("127.0.0.1", A.porta), Tratador)
     print("NORTETOR IA stand-in em http://127.0.0.1:%d" % A.porta, flush=True)
-    ThreadingHTTPServer(("127.0.0.1", A.porta), Tratador).serve_forever()
+    servidor.serve_forever()

@@ -61,6 +61,7 @@ namespace NortetorInspect.Tests
             using (var ia = new ServidorIA())
             {
                 Util.Config("NortetorUrl=" + ia.Url, "NortetorToken=" + ia.Token);
+                foreach (string d in Directory.GetDirectories(Pastas.Raiz)) Directory.Delete(d, true);
                 ia.Post("/comando", "{\"monitorar\": 1}");
                 var p = Bandeja();
                 try
@@ -68,10 +69,8 @@ namespace NortetorInspect.Tests
                     string status = Path.Combine(ia.Pasta, "status", Environment.MachineName + ".json");
                     Assert.True(ServidorIA.Esperar(() => File.Exists(status) && EnvioNortetor.Campo(File.ReadAllText(status), "atividade").StartsWith("Teste de 1 min"), 30));
                     string res = Path.Combine(ia.Pasta, "resultados");
-                    // a pasta do teste tem o nome da hora (yyyyMMdd-HHmmss)
-                    Func<string> teste = () => Directory.Exists(res) ? Directory.GetFiles(res, Environment.MachineName + "-20*.json").FirstOrDefault() : null;
-                    Assert.True(ServidorIA.Esperar(() => teste() != null, 150));
-                    Assert.StartsWith("DIAGNÓSTICO DA REDE", EnvioNortetor.Campo(File.ReadAllText(teste()), "diagnostico"));
+                    Assert.True(ServidorIA.Esperar(() => Directory.Exists(res) && Directory.GetFiles(res).Length == 1, 150));
+                    Assert.StartsWith("DIAGNÓSTICO DA REDE", EnvioNortetor.Campo(File.ReadAllText(Directory.GetFiles(res)[0]), "diagnostico"));
                 }
                 finally { Desligar(p); }
             }
