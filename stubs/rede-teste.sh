@@ -33,6 +33,8 @@ ip -n $R addr add $REDE_ROTEADOR/28 dev nti-r
 ip -n $R addr add $REDE_ALVO1/32 dev lo
 ip -n $R addr add $REDE_ALVO2/32 dev lo
 ip -n $R link set nti-r up
+# a dead port must answer at once (ICMP unreachable), even in the scan's bursts
+ip netns exec $R sysctl -qw net.ipv4.icmp_ratelimit=0 net.ipv4.icmp_msgs_per_sec=100000 net.ipv4.icmp_msgs_burst=100000
 ip -n $C link set lo up
 ip -n $C addr add 10.199.77.2/28 dev nti-c
 ip -n $C link set nti-c up

@@ -44,7 +44,7 @@ namespace DiagRede
                 msg.To.Add(para);
                 msg.Subject = "NORTETOR Inspect - " + (local != "" ? local + " - " : "")
                     + (a.Vazia ? Path.GetFileName(pasta) : a.Inicio.ToString("dd/MM HH:mm") + " a " + a.Fim.ToString("dd/MM HH:mm"));
-                msg.SubjectEncoding = msg.BodyEncoding = Encoding.UTF8;
+                msg.SubjectEncoding = msg.BodyEncoding = new UTF8Encoding(false);
                 msg.Body = Relatorio.Conclusao(a) + "\r\n\r\nO relatório completo segue em anexo (relatorio.html).\r\n\r\nNORTETOR Inspect - " + Environment.MachineName;
                 msg.Attachments.Add(new Attachment(html, "text/html"));
                 smtp.EnableSsl = Pastas.Config("EmailSsl", "") == "sim";
