@@ -25,6 +25,7 @@ namespace DiagRede
         public static bool ServicoRodando { get { return (ServicoAgente.Consultar() ?? "").Contains("RUNNING"); } }
 
         static volatile bool parar;
+        static string ultimoEstado;
         static Monitor teste;
         static string ArquivoDesligar { get { return Path.Combine(Pastas.RaizMaquina, "desligar-agente.txt"); } }
 
@@ -53,25 +54,19 @@ namespace DiagRede
             string corpo = "{\"computador\":" + EnvioNortetor.Json(Environment.MachineName) + ",\"versao\":\"1.9.1\",\"atividade\":"
                 + EnvioNortetor.Json(Atividade) + ",\"tela\":" + (Tela.Transmitindo ? "true" : "false")
                 + ",\"servico\":" + (EnvioNortetor.ModoServico ? "true" : "false") + "}";
-            string txt;
+            string txt, falha = null;
             try
             {
                 int sc = EnvioNortetor.Requisicao("POST", EnvioNortetor.Url + "/api/inspect/agente/status", EnvioNortetor.Token, corpo, 15000, out txt);
-                if (sc != 200)
-                {
-                    if (Conectado || UltimoOk == DateTime.MinValue) Log("Servidor recusou o contato: " + (EnvioNortetor.Campo(txt, "erro") ?? sc.ToString()));
-                    Conectado = false;
-                    return;
-                }
+                if (sc != 200) falha = "Servidor recusou o contato: " + (EnvioNortetor.Campo(txt, "erro") ?? sc.ToString());
             }
-            catch (Exception ex)
-            {
-                if (Conectado) Log("Sem conexão com o NORTETOR IA: " + ex.Message);
-                Conectado = false;
-                return;
-            }
-            if (!Conectado) Log("Conectado ao NORTETOR IA (" + EnvioNortetor.Url + ").");
-            Conectado = true;
+            catch (Exception ex) { txt = null; falha = "Sem conexão com o NORTETOR IA: " + ex.Message; }
+            // no log, só as mudanças de estado
+            string estado = falha ?? "Conectado ao NORTETOR IA (" + EnvioNortetor.Url + ").";
+            if (estado != ultimoEstado) Log(estado);
+            ultimoEstado = estado;
+            Conectado = falha == null;
+            if (falha != null) return;
             UltimoOk = DateTime.Now;
 
             int min;

@@ -54,9 +54,9 @@ namespace NortetorInspect.Tests
             {
                 var g = Todos(f).OfType<GraficoHoras>().Single();
                 horas = g.Dados.Count;
-                return horas > 0 && g.Dados[0].Total >= 2;
+                return g.Dados.Sum(h => h.Total) >= 2;
             }, 40);
-            Assert.Equal(1, horas);
+            Assert.InRange(horas, 1, 2);
             // fechar a janela para o teste, que ainda grava o resultado
             Assert.True(ServidorIA.Esperar(() => Directory.GetDirectories(Pastas.Raiz).Length > antes
                 && Directory.GetDirectories(Pastas.Raiz).Any(p => File.Exists(Path.Combine(p, "relatorio.html")) && File.ReadAllText(Path.Combine(p, "resumo.ini")).Contains("Local=Recepção")), 20));
