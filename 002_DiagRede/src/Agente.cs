@@ -37,7 +37,7 @@ namespace DiagRede
             while (!parar && !(File.Exists(ArquivoDesligar) && File.GetLastWriteTime(ArquivoDesligar) >= inicio))
             {
                 Passo();
-                AutoAtualizar.Passo();
+                if (Conectado) AutoAtualizar.Passo();
                 for (int i = 0; i < 6 && !parar; i++) Thread.Sleep(500);
             }
             Tela.Pedir(false);
@@ -79,14 +79,15 @@ namespace DiagRede
         static void Testar(int minutos)
         {
             if (teste != null && teste.Rodando) { Log("Pedido de teste ignorado: já há um teste rodando."); return; }
-            teste = new Monitor();
-            teste.Minutos = minutos;
-            teste.Pasta = Pastas.NovoResultado();
-            teste.Local = Pastas.Config("Local", "");
-            teste.Terminou += delegate { Atividade = "Parado"; Log("Teste terminado: " + teste.Pasta); };
+            var m = new Monitor();
+            m.Minutos = minutos;
+            m.Pasta = Pastas.NovoResultado();
+            m.Local = Pastas.Config("Local", "");
+            m.Terminou += delegate { Atividade = "Parado"; Log("Teste terminado: " + m.Pasta); };
             Atividade = "Teste de " + minutos + " min (até " + DateTime.Now.AddMinutes(minutos).ToString("HH:mm") + ")";
             Log("Teste de " + minutos + " min pedido pelo NORTETOR IA.");
-            teste.Iniciar();
+            teste = m;
+            m.Iniciar();
         }
 
         public static void Desligar()

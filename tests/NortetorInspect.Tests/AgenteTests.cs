@@ -91,6 +91,7 @@ namespace NortetorInspect.Tests
                 Assert.False(Agente.ServicoRodando);
                 Assert.Equal(0, Util.Rodar(out saida, "--iniciar-agente"));
                 Assert.True(Agente.ServicoRodando);
+                Agente.Desligar(); // a bandeja que --iniciar-agente abre, se o agente já estiver instalado
                 Util.FecharDialogos(() => Assert.Equal(0, Util.Rodar(out saida, "--remover-agente")));
                 Assert.False(Agente.ServicoInstalado);
             }
