@@ -1,7 +1,8 @@
 /*
  * Talks to the NORTETOR IA server over HTTP. The address and token live under NortetorUrl and
- * NortetorToken, in the per-user config.ini and in the machine-wide file; ModoServico (the agent
- * service and --configurar-agente) reads and writes only the machine-wide one. Enviar sends one
+ * NortetorToken, in the per-user config.ini and in the machine-wide file; Configurar writes the
+ * per-user one, ConfigurarMaquina (--configurar-agente, the installer) the machine-wide one, and
+ * ModoServico (the agent service) reads only the machine-wide one. Enviar sends one
  * result folder and marks it with enviado.txt; EnviarPendentes sends every folder left behind.
  * Requisicao is the single HTTP call that every caller goes through, with the token as a Bearer
  * header; a reply outside 2xx is returned as its status code, only a network failure throws.
@@ -17,7 +18,7 @@ namespace DiagRede
 {
     public static class EnvioNortetor
     {
-        // Serviço do agente e --configurar-agente: só o arquivo da máquina (config-servico.ini)
+        // Serviço do agente: só lê o arquivo da máquina (config-servico.ini)
         public static bool ModoServico;
 
         public static string Url { get { return Ler("NortetorUrl"); } }
@@ -33,7 +34,6 @@ namespace DiagRede
 
         public static void Configurar(string url, string token)
         {
-            if (ModoServico) { ConfigurarMaquina(url, token); return; }
             Pastas.GravarConfig("NortetorUrl", (url ?? "").Trim().TrimEnd('/'));
             Pastas.GravarConfig("NortetorToken", (token ?? "").Trim());
         }

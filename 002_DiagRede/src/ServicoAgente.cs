@@ -27,7 +27,7 @@ namespace DiagRede
             Thread laco;
             volatile bool parando;
 
-            public Servico() { ServiceName = Nome; CanStop = true; CanShutdown = true; }
+            public Servico() { ServiceName = Nome; CanStop = true; }
 
             protected override void OnStart(string[] args)
             {
@@ -48,8 +48,6 @@ namespace DiagRede
                 Agente.Parar();
                 if (laco != null) laco.Join(10000);
             }
-
-            protected override void OnShutdown() { OnStop(); }
         }
 
         public static bool Instalar(string exe)

@@ -19,7 +19,7 @@ Any other token gets 401 with a reason.
   python3 stubs/nortetor-ia/servidor.py --porta 8765 --token T --pasta /tmp/ia
       [--chave K] [--arquivo exe --versao 1.9.2 [--sha256 X]] [--agente-exe exe]
 """
-import argparse, base64, hashlib, json, os, secrets, struct, threading
+import argparse, base64, hashlib, json, os, secrets, struct, threading, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 trava = threading.Lock()
@@ -79,8 +79,9 @@ class Tratador(BaseHTTPRequestHandler):
         elif cam == "/api/inspect/agente/versao":
             if not self.autorizado():
                 return
-            if not A.arquivo:
-                self.responder(200, {"versao": "1.9.1"})
+            if not A.arquivo:  # nada a oferecer: a versão que o agente diz ter
+                q = urllib.parse.parse_qs(urllib.parse.urlsplit(self.path).query)
+                self.responder(200, {"versao": q.get("versao", [""])[0]})
                 return
             with open(A.arquivo, "rb") as f:
                 sha = hashlib.sha256(f.read()).hexdigest()
