@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Builds the program (with stubs/iphlpapi) and the tests, then runs them under Mono with a screen
-# from Xvfb, inside the stand-in test network (stubs/rede-teste.sh), with stubs/bin on PATH.
+# Builds the program and the tests, then runs them under Mono with a screen from Xvfb, inside the
+# stand-in test network (stubs/rede-teste.sh), with stubs/bin on PATH. The iphlpapi stand-in must
+# be installed as a system library first (README).
 # Ends with the line "N passed, N failed" and a non-zero exit on any failure.
 set -u
 cd "$(dirname "$0")/.."
@@ -10,7 +11,7 @@ runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tool
 estado=$(mktemp -d)
 runner=$(readlink -f "$runner")
 log="$estado/saida.txt"
-PATH="$raiz/stubs/bin:$PATH" LD_LIBRARY_PATH="$raiz/bin" SC_ARQUIVO="$estado/sc.json" SCHTASKS_ARQUIVO="$estado/schtasks.json" \
+PATH="$raiz/stubs/bin:$PATH" SC_ARQUIVO="$estado/sc.json" SCHTASKS_ARQUIVO="$estado/schtasks.json" \
   bash stubs/rede-teste.sh xvfb-run -a -s "-screen 0 1024x768x24" \
   bash -c 'cd "$0" && exec "$@"' "$estado" mono "$runner" "$raiz/tests/NortetorInspect.Tests/bin/NortetorInspect.Tests.dll" -noshadow -parallel none "$@" 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}

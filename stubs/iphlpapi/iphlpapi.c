@@ -1,6 +1,7 @@
 /*
  * Stand-in for the two functions of Windows' iphlpapi.dll that Rede.cs calls, for Mono on Linux
- * (built as libiphlpapi.so, which Mono loads for [DllImport("iphlpapi.dll")]). GetBestInterface
+ * (installed as the system library /usr/local/lib/libiphlpapi.so, which Mono loads for
+ * [DllImport("iphlpapi.dll")] in every copy of the program, as Windows has iphlpapi.dll). GetBestInterface
  * picks the route of /proc/net/route that fits the destination best; GetIpNetTable fills the
  * MIB_IPNETTABLE layout (row count, then 24-byte rows) from /proc/net/arp. Interface indexes are
  * the kernel's, the same that Mono's GetIPv4Properties().Index gives.
