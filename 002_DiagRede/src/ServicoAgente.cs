@@ -35,8 +35,8 @@ namespace DiagRede
                 laco = new Thread(() =>
                 {
                     try { Agente.Rodar(); } catch (Exception ex) { Agente.Log("Serviço: " + ex.Message); }
-                    // desligado por --agente-desligar: o serviço para junto
-                    if (!parando) Stop();
+                    // desligado por --agente-desligar: o serviço para junto, e o processo com ele
+                    if (!parando) { Stop(); Environment.Exit(0); }
                 });
                 laco.IsBackground = true;
                 laco.Start();
@@ -46,7 +46,7 @@ namespace DiagRede
             {
                 parando = true;
                 Agente.Parar();
-                if (laco != null) laco.Join(10000);
+                if (laco != null && laco != Thread.CurrentThread) laco.Join(10000); // Stop() do próprio laço
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DiagRede;
 using Xunit;
 
@@ -55,25 +56,47 @@ namespace NortetorInspect.Tests
             }
         }
 
+        // The agent as the installer leaves it: --cadastrar, run from folder f, copies the exe into
+        // f/NORTETOR Inspect and the sc.exe stand-in runs its service in f, beside f/config.ini
+        static void ComAgenteInstalado(ServidorIA ia, Action<string> acao)
+        {
+            string f = Util.Temp(), saida;
+            Util.ConfigEm(f);
+            try
+            {
+                Assert.Equal(0, Util.Processo(Util.Exe, "--cadastrar " + ia.Url + " CHAVE-1 --nome PC-AGENTE", out saida, f));
+                acao(f);
+            }
+            finally { ServicoAgente.Remover(); File.Delete(Path.Combine(Pastas.RaizMaquina, "config-servico.ini")); }
+        }
+
         [Fact]
         public void TestePedidoPeloServidorChegaAoServidor()
         {
-            using (var ia = new ServidorIA())
+            using (var ia = new ServidorIA("--chave CHAVE-1"))
             {
-                Util.Config("NortetorUrl=" + ia.Url, "NortetorToken=" + ia.Token);
-                foreach (string d in Directory.GetDirectories(Pastas.Raiz)) Directory.Delete(d, true);
                 ia.Post("/comando", "{\"monitorar\": 1}");
-                var p = Bandeja();
-                try
+                ComAgenteInstalado(ia, f =>
                 {
                     string status = Path.Combine(ia.Pasta, "status", Environment.MachineName + ".json");
                     Assert.True(ServidorIA.Esperar(() => File.Exists(status) && EnvioNortetor.Campo(File.ReadAllText(status), "atividade").StartsWith("Teste de 1 min"), 30));
                     string res = Path.Combine(ia.Pasta, "resultados");
                     Assert.True(ServidorIA.Esperar(() => Directory.Exists(res) && Directory.GetFiles(res).Length == 1, 150));
-                    Assert.StartsWith("DIAGNÓSTICO DA REDE", EnvioNortetor.Campo(File.ReadAllText(Directory.GetFiles(res)[0]), "diagnostico"));
-                }
-                finally { Desligar(p); }
+                    string r = File.ReadAllText(Directory.GetFiles(res)[0]);
+                    Assert.StartsWith("DIAGNÓSTICO DA REDE", EnvioNortetor.Campo(r, "diagnostico"));
+                    Assert.True(int.Parse(EnvioNortetor.Campo(r, "Amostras")) > 0, r);
+                });
             }
+        }
+
+        // --iniciar-agente: the service's agent, and the tray that it opens when the agent is installed
+        static void IniciarAgente()
+        {
+            long n = TamanhoLog();
+            string saida;
+            Assert.Equal(0, Util.Rodar(out saida, "--iniciar-agente"));
+            Assert.True(ServidorIA.Esperar(() => LogDesde(n).Contains("Agente ligado (serviço).")
+                && (!File.Exists(Instalador.ExeAgente) || LogDesde(n).Contains("Agente ligado (bandeja).")), 20), LogDesde(n));
         }
 
         [Fact]
@@ -89,28 +112,39 @@ namespace NortetorInspect.Tests
                 string saida;
                 Assert.Equal(0, Util.Rodar(out saida, "--parar-agente"));
                 Assert.False(Agente.ServicoRodando);
-                Assert.Equal(0, Util.Rodar(out saida, "--iniciar-agente"));
+                IniciarAgente();
                 Assert.True(Agente.ServicoRodando);
-                Agente.Desligar(); // a bandeja que --iniciar-agente abre, se o agente já estiver instalado
+                // --agente-desligar desliga também o agente do serviço, e o serviço para
+                Assert.Equal(0, Util.Rodar(out saida, "--agente-desligar"));
+                Assert.True(ServidorIA.Esperar(() => !Agente.ServicoRodando, 10));
+                IniciarAgente();
+                Agente.Desligar();
                 Util.FecharDialogos(() => Assert.Equal(0, Util.Rodar(out saida, "--remover-agente")));
                 Assert.False(Agente.ServicoInstalado);
             }
             finally { ServicoAgente.Remover(); }
         }
 
+        // The installed service finds 1.9.2 at the stand-in, checks its sha256 and runs
+        // --atualizar-agente; once it has the file, the stand-in stops, so the new agent doesn't
+        // ask again. After the update the service runs the exe in the same folder as before.
         static string Atualizar(string extra)
         {
             string novo = Path.Combine(Util.Temp(), "Nortetor Inspect 1.9.2.exe");
             File.Copy(Util.Exe, novo);
-            using (var ia = new ServidorIA("--arquivo \"" + novo + "\" --versao 1.9.2 " + extra))
-            {
-                Util.Config("NortetorUrl=" + ia.Url, "NortetorToken=" + ia.Token);
-                long n = TamanhoLog();
-                var p = Bandeja();
-                try { Assert.True(ServidorIA.Esperar(() => LogDesde(n).Contains("Autoatualização") && (LogDesde(n).Contains("CANCELADA") || LogDesde(n).Contains("reinstalado")), 60), LogDesde(n)); }
-                finally { Desligar(p); ServicoAgente.Remover(); }
-                return LogDesde(n);
-            }
+            long n = TamanhoLog();
+            using (var ia = new ServidorIA("--chave CHAVE-1 --arquivo \"" + novo + "\" --versao 1.9.2 " + extra))
+                ComAgenteInstalado(ia, f =>
+                {
+                    Assert.True(ServidorIA.Esperar(() => LogDesde(n).Contains("conferido") || LogDesde(n).Contains("CANCELADA"), 60), LogDesde(n));
+                    ia.Dispose();
+                    if (LogDesde(n).Contains("CANCELADA")) return;
+                    Assert.True(ServidorIA.Esperar(() => LogDesde(n).Contains("reinstalado")
+                        && Regex.Matches(LogDesde(n), @"Agente ligado \(serviço\)").Count == 2, 60), LogDesde(n));
+                    string servico = Regex.Match(File.ReadAllText(Environment.GetEnvironmentVariable("SC_ARQUIVO")), "\"binPath\": \\[\\s*\"([^\"]*)\"").Groups[1].Value;
+                    Assert.Equal(Path.Combine(f, "NORTETOR Inspect", "Nortetor Inspect.exe"), servico);
+                });
+            return LogDesde(n);
         }
 
         [Fact]

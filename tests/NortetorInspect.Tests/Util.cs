@@ -78,17 +78,17 @@ namespace NortetorInspect.Tests
             return d;
         }
 
-        static string ArquivoConfig { get { return Path.Combine(Path.GetDirectoryName(Pastas.Raiz), "config.ini"); } }
-
         // config.ini of the tests' Raiz: probes pointed at the test network's router
-        public static void Config(params string[] linhas)
+        public static void Config(params string[] linhas) { ConfigEm(Path.GetDirectoryName(Pastas.Raiz), linhas); }
+
+        public static void ConfigEm(string pasta, params string[] linhas)
         {
             // the first line of a key wins: the test's own lines come first
             var l = new System.Collections.Generic.List<string>(linhas) {
                 "AlvoInternet1=" + (Environment.GetEnvironmentVariable("REDE_ALVO1") ?? "127.0.0.1"),
                 "AlvoInternet2=" + (Environment.GetEnvironmentVariable("REDE_ALVO2") ?? "127.0.0.1"),
                 "AlvoIPv6=::1" };
-            File.WriteAllLines(ArquivoConfig, l.ToArray(), Encoding.UTF8);
+            File.WriteAllLines(Path.Combine(pasta, "config.ini"), l.ToArray(), Encoding.UTF8);
         }
 
         public static int PortaLivre()
