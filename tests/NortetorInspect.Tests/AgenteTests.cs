@@ -62,12 +62,11 @@ namespace NortetorInspect.Tests
         {
             string f = Util.Temp(), saida;
             Util.ConfigEm(f);
-            try
+            CadastroTests.ComConfigMaquina(() =>
             {
                 Assert.Equal(0, Util.Processo(Util.Exe, "--cadastrar " + ia.Url + " CHAVE-1 --nome PC-AGENTE", out saida, f));
                 acao(f);
-            }
-            finally { ServicoAgente.Remover(); File.Delete(Path.Combine(Pastas.RaizMaquina, "config-servico.ini")); }
+            });
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace NortetorInspect.Tests
     {
         static string ConfigMaquina { get { return Path.Combine(Pastas.RaizMaquina, "config-servico.ini"); } }
 
-        static void ComConfigMaquina(Action acao)
+        internal static void ComConfigMaquina(Action acao)
         {
             string antes = File.Exists(ConfigMaquina) ? File.ReadAllText(ConfigMaquina) : null;
             try { acao(); }
