@@ -176,8 +176,9 @@ namespace DiagRede
                 for (int h = 0; h < 24; h++)
                     if (arr[h].HasValue) { hIni = Math.Min(hIni, h); hFim = Math.Max(hFim, h); }
             if (hFim < hIni) return; // nenhum dado
-            // Widening a single hour to two keeps the divisor in px from being zero.
-            if (hFim == hIni) hFim = hIni + 1;
+            // Widening a single hour to two keeps the divisor in px from being zero; at 23h, where
+            // the day ends, the hour before is added instead.
+            if (hFim == hIni) { if (hFim < 23) hFim = hIni + 1; else hIni = hFim - 1; }
 
             Rectangle area = new Rectangle(48, 30, Math.Max(10, Width - 70), Math.Max(10, Height - 58));
             for (int pct = 0; pct <= 100; pct += 25)

@@ -62,8 +62,10 @@ namespace NortetorInspect.Tests
                 && Directory.GetDirectories(Pastas.Raiz).Any(p => File.Exists(Path.Combine(p, "relatorio.html")) && File.ReadAllText(Path.Combine(p, "resumo.ini")).Contains("Local=Recepção")), 20));
         }
 
-        [Fact]
-        public void CompararDesenhaUmaLinhaPorTesteMarcado()
+        [Theory]
+        [InlineData(10, 2, 20)]
+        [InlineData(23, 1, 10)] // só a última hora do dia: um ponto por teste, entre 22h e 23h
+        public void CompararDesenhaUmaLinhaPorTesteMarcado(int hora, int horas, int pixels)
         {
             Util.Config();
             foreach (string p in Directory.GetDirectories(Pastas.Raiz)) Directory.Delete(p, true);
@@ -71,11 +73,11 @@ namespace NortetorInspect.Tests
             {
                 string pasta = Path.Combine(Pastas.Raiz, "2026030" + dia + "-100000");
                 Directory.CreateDirectory(pasta);
-                // duas horas com 30 amostras cada
-                var estados = Enumerable.Range(0, 60).Select(i => i % (dia + 2) == 0 ? "TCP_LENTO" : "OK").ToArray();
+                // horas com 30 amostras cada
+                var estados = Enumerable.Range(0, 30 * horas).Select(i => i % (dia + 2) == 0 ? "TCP_LENTO" : "OK").ToArray();
                 var sb = new StringBuilder(Amostra.Cabecalho + "\n");
-                for (int i = 0; i < 60; i++)
-                    sb.AppendLine(new Amostra { Quando = new DateTime(2026, 3, dia, 10 + i / 30, i % 30, 0), Estado = estados[i], Ping1111 = 1, Tcp1111 = 1 }.Csv());
+                for (int i = 0; i < 30 * horas; i++)
+                    sb.AppendLine(new Amostra { Quando = new DateTime(2026, 3, dia, hora + i / 30, i % 30, 0), Estado = estados[i], Ping1111 = 1, Tcp1111 = 1 }.Csv());
                 File.WriteAllText(Path.Combine(pasta, "amostras.csv"), sb.ToString(), Encoding.UTF8);
             }
             var cores = new List<Color>();
@@ -96,8 +98,8 @@ namespace NortetorInspect.Tests
                 return true;
             }, 20);
             Func<int, int, int, int> conta = (r, g2, b) => cores.Count(c => c.R == r && c.G == g2 && c.B == b);
-            Assert.True(conta(196, 120, 20) > 20, "1ª série");
-            Assert.True(conta(31, 95, 139) > 20, "2ª série");
+            Assert.True(conta(196, 120, 20) > pixels, "1ª série");
+            Assert.True(conta(31, 95, 139) > pixels, "2ª série");
             Assert.Equal(0, conta(47, 125, 79));
         }
     }
