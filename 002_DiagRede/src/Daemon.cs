@@ -36,14 +36,14 @@ namespace DiagRede
             base.OnPaint(e);
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            Font f = new Font("Segoe UI", 8.5f);
-            Brush textoBr = new SolidBrush(Color.FromArgb(90, 101, 115));
-            Brush verdeBr = new SolidBrush(Color.FromArgb(196, 120, 20));
-            Brush vermBr = new SolidBrush(Color.FromArgb(178, 58, 46));
-            Pen grade = new Pen(Color.FromArgb(225, 229, 234));
+            using Font f = new Font("Segoe UI", 8.5f), negrito = new Font("Segoe UI", 9f, FontStyle.Bold);
+            using Brush textoBr = new SolidBrush(Color.FromArgb(90, 101, 115));
+            using Brush verdeBr = new SolidBrush(Color.FromArgb(196, 120, 20));
+            using Brush vermBr = new SolidBrush(Color.FromArgb(178, 58, 46));
+            using Pen grade = new Pen(Color.FromArgb(225, 229, 234));
 
             // legenda
-            g.DrawString("Por hora:", new Font("Segoe UI", 9f, FontStyle.Bold), textoBr, 10, 6);
+            g.DrawString("Por hora:", negrito, textoBr, 10, 6);
             g.FillRectangle(verdeBr, 80, 10, 12, 10);
             g.DrawString("conexões lentas", f, textoBr, 96, 7);
             g.FillRectangle(vermBr, 210, 10, 12, 10);
@@ -145,11 +145,11 @@ namespace DiagRede
             base.OnPaint(e);
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            Font f = new Font("Segoe UI", 8.5f);
-            Brush tb = new SolidBrush(Color.FromArgb(90, 101, 115));
-            Pen grade = new Pen(Color.FromArgb(225, 229, 234));
+            using Font f = new Font("Segoe UI", 8.5f), negrito = new Font("Segoe UI", 9f, FontStyle.Bold);
+            using Brush tb = new SolidBrush(Color.FromArgb(90, 101, 115));
+            using Pen grade = new Pen(Color.FromArgb(225, 229, 234));
 
-            g.DrawString("Conexões lentas por hora do dia", new Font("Segoe UI", 9f, FontStyle.Bold), tb, 10, 6);
+            g.DrawString("Conexões lentas por hora do dia", negrito, tb, 10, 6);
             if (series.Count == 0)
             {
                 g.DrawString("Marque dois ou mais testes na lista e clique em Comparar.", f, tb, 60, Height / 2 - 8);
@@ -161,7 +161,7 @@ namespace DiagRede
             for (int k = 0; k < nomes.Count; k++)
             {
                 Color c = cores[k % cores.Length];
-                g.FillRectangle(new SolidBrush(c), x, 10, 14, 4);
+                using (Brush amostra = new SolidBrush(c)) g.FillRectangle(amostra, x, 10, 14, 4);
                 string nm = nomes[k];
                 g.DrawString(nm, f, tb, x + 18, 4);
                 // Each entry advances x by the measured name width plus 28 px for the swatch and
@@ -198,8 +198,8 @@ namespace DiagRede
 
             for (int k = 0; k < series.Count; k++)
             {
-                Pen p = new Pen(cores[k % cores.Length], 2.2f);
-                Brush br = new SolidBrush(cores[k % cores.Length]);
+                using Pen p = new Pen(cores[k % cores.Length], 2.2f);
+                using Brush br = new SolidBrush(cores[k % cores.Length]);
                 // prev is the last point of the current run, so only consecutive valued hours are
                 // joined.
                 PointF? prev = null;
