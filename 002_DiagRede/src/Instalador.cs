@@ -156,6 +156,7 @@ namespace DiagRede {
     }
 
     // todo .exe cujo caminho esteja DENTRO da pasta de programa é o próprio agente
+    // (menos este processo, que pode ser o agente se reinstalando de lá)
     static void PararInstanciasAgente() {
       try { ServicoAgente.Remover(); } catch { }
       string pasta = Path.GetFullPath(PastaAgente);
@@ -168,7 +169,8 @@ namespace DiagRede {
                 // Reading MainModule can throw for processes this one may not inspect; those are
                 // treated as having no path and are left alone.
                 try { caminho = p.MainModule != null ? p.MainModule.FileName : null; } catch { caminho = null; }
-                if (caminho != null && Path.GetFullPath(caminho).StartsWith(pasta, StringComparison.OrdinalIgnoreCase)) {
+                if (caminho != null && p.Id != Process.GetCurrentProcess().Id
+                    && Path.GetFullPath(caminho).StartsWith(pasta, StringComparison.OrdinalIgnoreCase)) {
                   p.Kill();
                   // Waits at most 3000 ms per killed process before moving on.
                   p.WaitForExit(3000);
