@@ -275,9 +275,8 @@ namespace DiagRede
             {
                 if (!Elevado()) return RelancarElevado("--remover-agente");
                 bool okr = Instalador.RemoverAgente();
-                // The message appears whatever RemoverAgente returned; only the exit code reflects
-                // the result.
-                MessageBox.Show("NORTETOR Inspect Agente removido deste computador.", "NORTETOR Inspect Agente");
+                // The message and the exit code both follow what RemoverAgente returned.
+                MessageBox.Show(okr ? "NORTETOR Inspect Agente removido deste computador." : "Não foi possível remover o Agente.", "NORTETOR Inspect Agente");
                 return okr ? 0 : 1;
             }
             if (Tem(args, "--desinstalar"))
