@@ -43,7 +43,7 @@ namespace DiagRede
             // Nullable numbers without a value become empty fields, booleans become literal
             // True/False, and an unknown Ipv6 is written empty.
             return string.Join(",", new[] {
-                C(Quando.ToString("yyyy-MM-dd")), C(Quando.ToString("HH:mm:ss")), C(Estado), C(IP), C(Gateway), C(GatewayMac), C(Dhcp), C(Dns), C(PingGw), C(Ping1111), C(Ping8888),
+                C(Quando.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), C(Quando.ToString("HH:mm:ss", CultureInfo.InvariantCulture)), C(Estado), C(IP), C(Gateway), C(GatewayMac), C(Dhcp), C(Dns), C(PingGw), C(Ping1111), C(Ping8888),
                 C(DnsOk ? "True" : "False"), C(DnsResposta), C(Tcp1111), C(Tcp8888), C(NaoUnicastSeg), C(PacotesSeg), C(Tempestade ? "True" : "False"), C(Ssid), C(Bssid), C(Sinal), C(Canal),
                 C(Ipv6.HasValue ? (Ipv6.Value ? "True" : "False") : null), C(Tcp6) });
         }

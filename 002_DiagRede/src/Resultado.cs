@@ -597,8 +597,8 @@ namespace DiagRede
             if (a == null || a.Vazia) return;
             string[] l = {
                 "Local=" + (local ?? ""),
-                "Inicio=" + a.Inicio.ToString("yyyy-MM-dd HH:mm:ss"),
-                "Fim=" + a.Fim.ToString("yyyy-MM-dd HH:mm:ss"),
+                "Inicio=" + a.Inicio.ToString("yyyy-MM-dd HH:mm:ss", inv),
+                "Fim=" + a.Fim.ToString("yyyy-MM-dd HH:mm:ss", inv),
                 "Amostras=" + a.Total,
                 "Quedas=" + a.Quedas,
                 "PctOk=" + a.PctOk.ToString(inv),
