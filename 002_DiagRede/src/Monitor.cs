@@ -198,8 +198,8 @@ namespace DiagRede
                 if (w != null) w.Dispose();
                 try
                 {
-                    // Any failure in this block is swallowed so that the sends and Terminou below
-                    // always run.
+                    // Any failure in this block is reported as a message, and the sends and
+                    // Terminou below still run.
                     EventosWindows = Rede.Eventos(7);
                     File.WriteAllLines(Path.Combine(Pasta, "eventos.txt"), EventosWindows, Encoding.UTF8);
                     var analise = Diagnosticos.Analisar(Copia(), RedeInicial, Rota, EventosWindows, Capturas, Dispositivos.Count);
@@ -211,7 +211,7 @@ namespace DiagRede
                     Relatorio.Salvar(Pasta, analise, Local, rede, Dispositivos);
                     Historico.SalvarResumo(Pasta, analise, Local);
                 }
-                catch { }
+                catch (Exception ex) { Avisar("Erro: " + ex.Message); }
 
                 // envio para o NORTETOR IA (se configurado)
                 if (EnvioNortetor.Configurado)
