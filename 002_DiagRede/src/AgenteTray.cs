@@ -71,7 +71,8 @@ namespace DiagRede
         {
             if (MessageBox.Show("Parar o NORTETOR Inspect Agente?\n\nO serviço desliga agora (para de monitorar e de compartilhar a tela). Ele volta a ligar quando o Windows reiniciar, ou pelo painel (Iniciar o agente). Para desligar de vez, use \"Remover o agente deste PC\".",
                 "NORTETOR Inspect Agente", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            try { Process.Start(Application.ExecutablePath, "--parar-agente"); } catch { }
+            try { Process.Start(Application.ExecutablePath, "--parar-agente"); }
+            catch (Exception ex) { MessageBox.Show("Não foi possível parar o agente:\n" + ex.Message, "NORTETOR Inspect Agente"); return; }
             Encerrar();
         }
 
@@ -79,7 +80,8 @@ namespace DiagRede
         {
             if (MessageBox.Show("Remover o NORTETOR Inspect Agente deste computador?\n\nTira o serviço, o início automático e o ícone. Para usar de novo, será preciso instalar outra vez (baixar e informar o token).",
                 "NORTETOR Inspect Agente", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-            try { Process.Start(Application.ExecutablePath, "--remover-agente"); } catch { }
+            try { Process.Start(Application.ExecutablePath, "--remover-agente"); }
+            catch (Exception ex) { MessageBox.Show("Não foi possível remover o agente:\n" + ex.Message, "NORTETOR Inspect Agente"); return; }
             Encerrar();
         }
 
