@@ -1,6 +1,6 @@
 /*
  * The agent that stays on a computer for NORTETOR IA. Rodar is its loop, run on the tray's worker
- * thread and by the service: every round it reports to the server (this computer, version 1.9.1,
+ * thread and by the service: every round it reports to the server (this computer, its version,
  * what it is doing), carries out what the reply asks (a monitoring test of N minutes, the live
  * screen on or off) and lets AutoAtualizar look for a new version. Desligar turns off every agent
  * on the computer through a stamp file under Pastas.RaizMaquina that each loop watches, so it
@@ -51,7 +51,7 @@ namespace DiagRede
         static void Passo()
         {
             if (!EnvioNortetor.Configurado) { Conectado = false; return; }
-            string corpo = "{\"computador\":" + EnvioNortetor.Json(Environment.MachineName) + ",\"versao\":\"1.9.1\",\"atividade\":"
+            string corpo = "{\"computador\":" + EnvioNortetor.Json(Environment.MachineName) + ",\"versao\":\"" + Instalador.Versao + "\",\"atividade\":"
                 + EnvioNortetor.Json(Atividade) + ",\"tela\":" + (Tela.Transmitindo ? "true" : "false")
                 + ",\"servico\":" + (EnvioNortetor.ModoServico ? "true" : "false") + "}";
             string txt, falha = null;

@@ -217,7 +217,7 @@ namespace DiagRede
             valores[3].Text = tela ? "Transmitindo agora" : (Agente.Atividade != "Parado" ? Agente.Atividade : "Parada");
             valores[3].ForeColor = tela ? Color.FromArgb(178, 58, 46) : Color.Black;
 
-            valores[4].Text = "1.9.1";
+            valores[4].Text = Instalador.Versao;
             valores[4].ForeColor = Color.Black;
         }
 

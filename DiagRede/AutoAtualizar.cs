@@ -29,17 +29,17 @@ namespace DiagRede
         {
             string txt;
             int sc = EnvioNortetor.Requisicao("GET",
-                EnvioNortetor.Url + "/api/inspect/agente/versao?computador=" + Uri.EscapeDataString(Environment.MachineName) + "&versao=1.9.1",
+                EnvioNortetor.Url + "/api/inspect/agente/versao?computador=" + Uri.EscapeDataString(Environment.MachineName) + "&versao=" + Instalador.Versao,
                 EnvioNortetor.Token, null, 15000, out txt);
             if (sc != 200 || txt == null) return;
             string ver = EnvioNortetor.Campo(txt, "versao");
             string sha = EnvioNortetor.Campo(txt, "sha256");
             string arq = EnvioNortetor.Campo(txt, "arquivo");
             if (string.IsNullOrEmpty(ver) || string.IsNullOrEmpty(sha)) return;
-            if (!MaisNova(ver, "1.9.1")) return;                  // já está na última
+            if (!MaisNova(ver, Instalador.Versao)) return;                  // já está na última
             if (string.IsNullOrEmpty(arq)) arq = "NORTETOR Inspect Agente.exe";
 
-            Agente.Log("Autoatualização: versão " + ver + " disponível (tenho 1.9.1). Baixando...");
+            Agente.Log("Autoatualização: versão " + ver + " disponível (tenho " + Instalador.Versao + "). Baixando...");
             string dir = Path.Combine(Pastas.RaizMaquina, "atualizacao");
             Directory.CreateDirectory(dir);
             string novoExe = Path.Combine(dir, "Nortetor Inspect Agente.exe");

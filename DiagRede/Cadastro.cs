@@ -77,7 +77,7 @@ namespace DiagRede
                 string txt;
                 int sc = EnvioNortetor.Requisicao("POST", (url ?? "").Trim().TrimEnd('/') + "/api/inspect/agente/cadastrar", null,
                     "{\"chave\":" + EnvioNortetor.Json(chave) + ",\"nome\":" + EnvioNortetor.Json(nome)
-                    + ",\"computador\":" + EnvioNortetor.Json(Environment.MachineName) + ",\"versao\":\"1.9.1\"}", 20000, out txt);
+                    + ",\"computador\":" + EnvioNortetor.Json(Environment.MachineName) + ",\"versao\":\"" + Instalador.Versao + "\"}", 20000, out txt);
                 string token = EnvioNortetor.Campo(txt, "token");
                 if (sc == 200 && !string.IsNullOrEmpty(token)) return token;
                 msg = EnvioNortetor.Campo(txt, "erro") ?? ("o servidor respondeu " + sc + ".");

@@ -158,7 +158,7 @@ namespace DiagRede
                 // outcome, with ServicoAgente.UltimoErro on failure, and the result maps to exit
                 // code 0 or 1.
                 bool upd = Instalador.InstalarAgente("", "");
-                Agente.Log("Autoatualização: " + (upd ? "reinstalado na versão 1.9.1" : "falhou - " + ServicoAgente.UltimoErro));
+                Agente.Log("Autoatualização: " + (upd ? "reinstalado na versão " + Instalador.Versao : "falhou - " + ServicoAgente.UltimoErro));
                 return upd ? 0 : 1;
             }
             if (Tem(args, "--cadastrar"))
