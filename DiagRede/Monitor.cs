@@ -153,13 +153,13 @@ namespace DiagRede
                 // keeps all rows so far.
                 w = new StreamWriter(Path.Combine(Pasta, "amostras.csv"), false, new UTF8Encoding(true));
                 w.AutoFlush = true;
-                w.WriteLine("Data,Hora,Estado,IP,Gateway,GatewayMAC,DHCP,DNS,PingGW,Ping1111,Ping8888,DNSOk,DNSResposta,Tcp1111,Tcp8888,NaoUnicastSeg,PacotesSeg,Tempestade,SSID,BSSID,Sinal,Canal,IPv6,Tcp6");
+                w.WriteLine(Amostra.Cabecalho);
 
                 Avisar("Monitorando até " + FimPrevisto.ToString("dd/MM HH:mm") + ".");
 
                 // Previous interface counters and their time, carried between Medir calls by ref;
                 // null means the first sample has no rate yet.
-                var cont0 = (long[])null;
+                long[] cont0 = null;
                 var t0Cont = DateTime.MinValue;
                 // Checked once per session; traffic capture is attempted only with administrator
                 // rights.
