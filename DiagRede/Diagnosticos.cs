@@ -146,7 +146,7 @@ namespace DiagRede
             TimeSpan dur = fim - inicio;
             // Average interval between samples, never below 1 s; for example 1801 samples spanning
             // 3600 s give 3600/1800 = 2.0 s, and a single sample defaults to 2 s.
-            double passo = am.Count > 1 ? Math.Max(1, (dur.TotalSeconds) / (am.Count - 1)) : 2;
+            double passo = am.Count > 1 ? Math.Max(1, dur.TotalSeconds / (am.Count - 1)) : 2;
             int total = am.Count;
 
             // Counts samples whose state equals the given string exactly, over the whole list each
@@ -234,10 +234,10 @@ namespace DiagRede
             var comV6 = am.Where(a => a.Ipv6 != null).ToList();
             // Percentage of samples with a known IPv6 result that had IPv6 working, or null when
             // no sample recorded it; for example 40 true out of 100 known gives 40.
-            double? pctV1 = comV6.Count > 0 ? (double?)(100.0 * comV6.Count(a => a.Ipv6 == true) / comV6.Count) : (double?)null;
+            double? pctV6 = comV6.Count > 0 ? (double?)(100.0 * comV6.Count(a => a.Ipv6 == true) / comV6.Count) : null;
             // Low IPv6 means below 50% of measurements when they exist, otherwise the current
             // state's lack of global IPv6; without measurements or state it stays false.
-            bool semV6 = pctV1.HasValue ? pctV1.Value < 50 : (rede != null && !rede.Ipv6Global);
+            bool semV6 = pctV6.HasValue ? pctV6.Value < 50 : (rede != null && !rede.Ipv6Global);
             // At 5% or more the finding is a problem: level 0 from 30% upward, level 1 between 5%
             // and 30%.
             if (pct >= 5)
@@ -258,9 +258,9 @@ namespace DiagRede
                 // When the overall rate is normal, an hour is still reported if it had at least
                 // 10% TCP_LENTO and at least 20 samples, so very short hours cannot produce a
                 // peak.
-                var ok = PorHora(am).Where(h => h.PctTcp >= 10 && h.Total >= 20).OrderByDescending(h => h.PctTcp).Take(4).ToList();
-                if (ok.Count > 0)
-                    achados.Add(new Achado(2, "Picos de conexões lentas em alguns horários: " + string.Join(", ", ok.Select(h => h.Inicio.ToString("dd/MM HH") + "h " + Pct(h.PctTcp)).ToArray()) + ". Costumam coincidir com o horário de maior uso; se piorarem, é o mesmo limite de conexões na saída" + (cgnat ? " (CGNAT)." : ".")));
+                var picos = PorHora(am).Where(h => h.PctTcp >= 10 && h.Total >= 20).OrderByDescending(h => h.PctTcp).Take(4).ToList();
+                if (picos.Count > 0)
+                    achados.Add(new Achado(2, "Picos de conexões lentas em alguns horários: " + string.Join(", ", picos.Select(h => h.Inicio.ToString("dd/MM HH") + "h " + Pct(h.PctTcp)).ToArray()) + ". Costumam coincidir com o horário de maior uso; se piorarem, é o mesmo limite de conexões na saída" + (cgnat ? " (CGNAT)." : ".")));
             }
 
             // 3) IPv6: ausente, sem saída ou caindo durante o teste
@@ -298,7 +298,7 @@ namespace DiagRede
                         bool estado = comV6[0].Ipv6.Value;
                         foreach (var a in comV6) { if (a.Ipv6.Value != estado) mudancas.Add((a.Ipv6.Value ? "voltou " : "caiu ") + a.Quando.ToString("dd/MM HH:mm:ss")); estado = a.Ipv6.Value; }
                         var etxt = new StringBuilder();
-                        etxt.AppendLine("O IPv6 CAIU DURANTE O TESTE: ativo em " + Pct(pctV1.Value) + " das medições.");
+                        etxt.AppendLine("O IPv6 CAIU DURANTE O TESTE: ativo em " + Pct(pctV6.Value) + " das medições.");
                         etxt.AppendLine("   " + (comV6[0].Ipv6.Value ? "Começou com IPv6; " : "Começou sem IPv6; ") + string.Join(", ", mudancas.Take(12).ToArray()) + (mudancas.Count > 12 ? " ..." : "") + ".");
                         // The per-group TCP comparison is only shown when both groups have at
                         // least 30 samples, so small groups do not give misleading percentages.
@@ -404,19 +404,19 @@ namespace DiagRede
                     achados.Add(new Achado(2, isoladas + " amostra(s) isolada(s) sem internet (uma só, sem continuidade). Normal em pequena quantidade."));
 
                 // Wi-Fi
-                var cl = am.Where(a => !string.IsNullOrEmpty(a.Bssid)).ToList();
-                if (cl.Count > 0)
+                var comWifi = am.Where(a => !string.IsNullOrEmpty(a.Bssid)).ToList();
+                if (comWifi.Count > 0)
                 {
                     int troca = 0;
                     // AP changes are counted between consecutive Wi-Fi samples only, so wired
                     // samples in between do not break or add a change.
-                    for (int i = 1; i < cl.Count; i++) if (cl[i].Bssid != cl[i - 1].Bssid) troca++;
+                    for (int i = 1; i < comWifi.Count; i++) if (comWifi[i].Bssid != comWifi[i - 1].Bssid) troca++;
                     // Unparseable signal texts come back as -1 and are dropped, so the average and
                     // minimum use only real readings.
-                    var sinais = cl.Select(a => ParseSinal(a.Sinal)).Where(s => s >= 0).ToList();
-                    string txt = "Wi-Fi: " + cl.Select(a => a.Bssid).Distinct().Count() + " ponto(s) de acesso usado(s), " + troca + " troca(s) de AP";
+                    var sinais = comWifi.Select(a => ParseSinal(a.Sinal)).Where(s => s >= 0).ToList();
+                    string txt = "Wi-Fi: " + comWifi.Select(a => a.Bssid).Distinct().Count() + " ponto(s) de acesso usado(s), " + troca + " troca(s) de AP";
                     if (sinais.Count > 0) txt += ", sinal médio " + sinais.Average().ToString("N0", pt) + "% (mínimo " + sinais.Min() + "%)";
-                    txt += ". Canais: " + string.Join(", ", cl.Select(a => a.Canal).Where(c => !string.IsNullOrEmpty(c)).Distinct().ToArray()) + ".";
+                    txt += ". Canais: " + string.Join(", ", comWifi.Select(a => a.Canal).Where(c => !string.IsNullOrEmpty(c)).Distinct().ToArray()) + ".";
                     // An average below 50% raises the Wi-Fi finding from level 2 to level 1.
                     bool sinalFraco = sinais.Count > 0 && sinais.Average() < 50;
                     if (sinalFraco) txt += "\n   Sinal fraco: aproxime o computador do AP ou acrescente um ponto de acesso.";
@@ -430,7 +430,7 @@ namespace DiagRede
                     string obs = ObsRota(rede, rota);
                     var rotaInfo = "Rota: " + string.Join(" > ", rota.ToArray());
                     // Informational only, level 2, whatever the route observation says.
-                    achados.Add(new Achado(2, rotaInfo + (obs != null ? "\n   " + obs : "") + "\n   IPv6 neste computador: " + (pctV1 != null ? ("ativo em " + Pct(pctV1.Value) + " das medições") : (rede.Ipv6Global ? "ativo (alivia o CGNAT)" : "inativo"))));
+                    achados.Add(new Achado(2, rotaInfo + (obs != null ? "\n   " + obs : "") + "\n   IPv6 neste computador: " + (pctV6 != null ? ("ativo em " + Pct(pctV6.Value) + " das medições") : (rede.Ipv6Global ? "ativo (alivia o CGNAT)" : "inativo"))));
                 }
 
                 // Eventos do Windows
@@ -499,7 +499,7 @@ namespace DiagRede
             // included here too.
             ret.PctSemInternet = 100.0 * am.Count(SemInternetReal) / total;
             ret.Cgnat = cgnat;
-            ret.PctIpv6 = pctV1;
+            ret.PctIpv6 = pctV6;
             ret.FaltasEnergia = nFaltas;
             return ret;
         }
