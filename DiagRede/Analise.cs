@@ -21,7 +21,7 @@ namespace DiagRede
 
     public class Achado
     {
-        public int Nivel; // 1 = informativo, 2 = atencao, 3 = problema
+        public int Nivel; // 0 = grave, 1 = atenção, 2 = informativo, 3 = ok
         public string Texto;
         public Achado(int n, string t) { Nivel = n; Texto = t; }
     }
