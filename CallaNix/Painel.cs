@@ -3,8 +3,6 @@
  * one of the palette's status colours to show beside the status text.
  */
 using System.Drawing;
-using System.ServiceProcess;
-using System.Windows.Forms;
 
 namespace CallaNix
 {
@@ -14,7 +12,7 @@ namespace CallaNix
     /// </summary>
     internal static class Cores
     {
-        public static readonly Color Fundo    = Color.FromArgb(38, 43, 55);   // cinza azulado, nŃo preto puro
+        public static readonly Color Fundo    = Color.FromArgb(38, 43, 55);   // cinza azulado, não preto puro
         public static readonly Color Topo     = Color.FromArgb(46, 52, 66);
         public static readonly Color Tabela   = Color.FromArgb(33, 38, 49);
         public static readonly Color Linha    = Color.FromArgb(52, 58, 72);
