@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using System.ServiceProcess;
 using System.IO;
 using System.Security.Principal;
 using System.Text;
@@ -42,7 +41,7 @@ namespace DiagRede
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Se o nome do .exe contém "agente", ele se reconhece sozinho como o Agente.
-            if (args.Length == 0 && System.IO.Path.GetFileNameWithoutExtension(Application.ExecutablePath).IndexOf("agente", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (args.Length == 0 && Path.GetFileNameWithoutExtension(Application.ExecutablePath).IndexOf("agente", StringComparison.OrdinalIgnoreCase) >= 0)
                 return LinhaDeComando(new[] { "--instalar-agente" });
 
             FormPrincipal f = new FormPrincipal();
@@ -153,7 +152,7 @@ namespace DiagRede
             {
                 Cadastro.Silencioso = true;
                 if (!Elevado()) return RelancarElevado("--atualizar-agente");
-                System.Threading.Thread.Sleep(1500); // dá tempo do app terminar
+                Thread.Sleep(1500); // dá tempo do app terminar
                 // Empty address and token are passed for the reinstall. The log records the
                 // outcome, with ServicoAgente.UltimoErro on failure, and the result maps to exit
                 // code 0 or 1.
@@ -231,11 +230,11 @@ namespace DiagRede
                 if (!Elevado()) return RelancarElevado("--instalar-agente \"" + (url ?? "").Replace("\"", "") + "\" \"" + (tk ?? "").Replace("\"", "") + "\"");
                 bool okI = Instalador.InstalarAgente(url ?? "", tk ?? "");
                 // Any recorded error text is appended to both the success and the failure message.
-                string ai = string.IsNullOrEmpty(ServicoAgente.UltimoErro) ? "" : "\n\n" + ServicoAgente.UltimoErro;
-                string okti = "NORTETOR Inspect Agente instalado e ligado neste computador.\n\n" +
+                string detalhe = string.IsNullOrEmpty(ServicoAgente.UltimoErro) ? "" : "\n\n" + ServicoAgente.UltimoErro;
+                string textoOk = "NORTETOR Inspect Agente instalado e ligado neste computador.\n\n" +
                     "É permanente: roda como serviço, liga sozinho com o Windows e não pede o token de novo. " +
                     "Para reabrir o ícone/tela depois de \"Ocultar\": Menu Iniciar → \"NORTETOR Inspect Agente\".";
-                MessageBox.Show(okI ? okti + ai : "Não foi possível instalar o Agente." + ai, "NORTETOR Inspect Agente");
+                MessageBox.Show(okI ? textoOk + detalhe : "Não foi possível instalar o Agente." + detalhe, "NORTETOR Inspect Agente");
                 return okI ? 0 : 1;
             }
             if (Tem(args, "--configurar-agente"))
@@ -302,8 +301,8 @@ namespace DiagRede
                 // Null and 0 are passed for every other input, so the diagnosis uses only the CSV
                 // samples. Without --saida the report goes to diagnostico.txt beside the CSV,
                 // replacing any existing file.
-                List<Amostra> dads = Amostra.LerCsv(arq);
-                string t = Diagnosticos.Gerar(dads, null, null, null, null, 0);
+                List<Amostra> amostras = Amostra.LerCsv(arq);
+                string t = Diagnosticos.Gerar(amostras, null, null, null, null, 0);
                 string saida = Arg(args, "--saida") ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(arq)), "diagnostico.txt");
                 File.WriteAllText(saida, t, Encoding.UTF8);
                 return 0;
@@ -343,7 +342,7 @@ namespace DiagRede
                     Console.WriteLine(confirma + " Configuração salva.");
                     return 0;
                 }
-                catch (Exception exB) { Console.WriteLine("Não configurado: " + exB.Message); return 1; }
+                catch (Exception ex) { Console.WriteLine("Não configurado: " + ex.Message); return 1; }
             }
             if (Tem(args, "--enviar"))
             {
@@ -358,14 +357,14 @@ namespace DiagRede
                     else Console.WriteLine(EnvioNortetor.EnviarPendentes() ?? "Nada pendente.");
                     return 0;
                 }
-                catch (Exception exE) { Console.WriteLine("Falhou: " + exE.Message); return 1; }
+                catch (Exception ex) { Console.WriteLine("Falhou: " + ex.Message); return 1; }
             }
             if (Tem(args, "--email"))
             {
                 // The result text or the exception message goes to the console, with exit code 0
                 // or 1 to match.
                 try { Console.WriteLine(EnvioEmail.Enviar(Arg(args, "--email"))); return 0; }
-                catch (Exception exM) { Console.WriteLine("Falhou: " + exM.Message); return 1; }
+                catch (Exception ex) { Console.WriteLine("Falhou: " + ex.Message); return 1; }
             }
             // Reached only when no known flag matched; it exits with 1.
             MessageBox.Show("Uso:\n" +
