@@ -400,25 +400,23 @@ namespace DiagRede
 
         static void LerEventos(int dias, List<string> lista)
         {
+            // The window is in milliseconds, so dias = 7 gives 604800000; long arithmetic
+            // avoids int overflow past 24 days.
+            string xpath = "*[System[(EventID=4199 or EventID=4227 or (Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41) or (Provider[@Name='EventLog'] and EventID=6008)) and TimeCreated[timediff(@SystemTime) <= " + (dias * 24L * 3600L * 1000L) + "]]]";
+            var q = new System.Diagnostics.Eventing.Reader.EventLogQuery("System", System.Diagnostics.Eventing.Reader.PathType.LogName, xpath);
+            using (var r = new System.Diagnostics.Eventing.Reader.EventLogReader(q))
             {
-                // The window is in milliseconds, so dias = 7 gives 604800000; long arithmetic
-                // avoids int overflow past 24 days.
-                string xpath = "*[System[(EventID=4199 or EventID=4227 or (Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41) or (Provider[@Name='EventLog'] and EventID=6008)) and TimeCreated[timediff(@SystemTime) <= " + ((long)dias * 24L * 3600L * 1000L) + "]]]";
-                var q = new System.Diagnostics.Eventing.Reader.EventLogQuery("System", System.Diagnostics.Eventing.Reader.PathType.LogName, xpath);
-                using (var r = new System.Diagnostics.Eventing.Reader.EventLogReader(q))
+                System.Diagnostics.Eventing.Reader.EventRecord ev;
+                while ((ev = r.ReadEvent()) != null)
                 {
-                    System.Diagnostics.Eventing.Reader.EventRecord ev;
-                    while ((ev = r.ReadEvent()) != null)
+                    using (ev)
                     {
-                        using (ev)
-                        {
-                            string msg = ""; try { msg = ev.FormatDescription() ?? ""; } catch { }
-                            string quando = ev.TimeCreated == null ? "?" : ev.TimeCreated.Value.ToString("dd/MM HH:mm:ss");
-                            // Direction marks are stripped and whitespace collapsed so each event
-                            // fits on one line.
-                            msg = msg.Replace("\u200E", "").Replace("\u200F", "");
-                            lista.Add(quando + "  evento " + ev.Id + "  " + System.Text.RegularExpressions.Regex.Replace(msg, @"\s+", " ").Trim());
-                        }
+                        string msg = ""; try { msg = ev.FormatDescription() ?? ""; } catch { }
+                        string quando = ev.TimeCreated == null ? "?" : ev.TimeCreated.Value.ToString("dd/MM HH:mm:ss");
+                        // Direction marks are stripped and whitespace collapsed so each event
+                        // fits on one line.
+                        msg = msg.Replace("\u200E", "").Replace("\u200F", "");
+                        lista.Add(quando + "  evento " + ev.Id + "  " + System.Text.RegularExpressions.Regex.Replace(msg, @"\s+", " ").Trim());
                     }
                 }
             }
