@@ -6,6 +6,7 @@
  * one line per test across the hours that have data in any series.
  */
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
@@ -20,7 +21,7 @@ namespace DiagRede
         /// Read on every paint and drawn left to right in list order, one slot per entry, so list
         /// order is the time axis; changing it does not repaint by itself.
         /// </summary>
-        public System.Collections.Generic.List<HoraStat> Dados = new System.Collections.Generic.List<HoraStat>();
+        public List<HoraStat> Dados = new List<HoraStat>();
 
         public GraficoHoras()
         {
@@ -38,13 +39,13 @@ namespace DiagRede
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using Font f = new Font("Segoe UI", 8.5f), negrito = new Font("Segoe UI", 9f, FontStyle.Bold);
             using Brush textoBr = new SolidBrush(Color.FromArgb(90, 101, 115));
-            using Brush verdeBr = new SolidBrush(Color.FromArgb(196, 120, 20));
+            using Brush laranjaBr = new SolidBrush(Color.FromArgb(196, 120, 20));
             using Brush vermBr = new SolidBrush(Color.FromArgb(178, 58, 46));
             using Pen grade = new Pen(Color.FromArgb(225, 229, 234));
 
             // legenda
             g.DrawString("Por hora:", negrito, textoBr, 10, 6);
-            g.FillRectangle(verdeBr, 80, 10, 12, 10);
+            g.FillRectangle(laranjaBr, 80, 10, 12, 10);
             g.DrawString("conexões lentas", f, textoBr, 96, 7);
             g.FillRectangle(vermBr, 210, 10, 12, 10);
             g.DrawString("sem internet", f, textoBr, 226, 7);
@@ -80,7 +81,7 @@ namespace DiagRede
                 // Percentages are taken as 0 to 100, so 50% on a 200 px area gives a 100 px bar.
                 float hTcp = (float)(area.Height * h.PctTcp / 100.0);
                 float hOff = (float)(area.Height * h.PctSemInternet / 100.0);
-                g.FillRectangle(verdeBr, cx - barWidth - 1, area.Bottom - hTcp, barWidth, hTcp);
+                g.FillRectangle(laranjaBr, cx - barWidth - 1, area.Bottom - hTcp, barWidth, hTcp);
                 g.FillRectangle(vermBr, cx + 1, area.Bottom - hOff, barWidth, hOff);
 
                 if (i % labelStep == 0)
@@ -99,8 +100,8 @@ namespace DiagRede
     // gráfico de linhas: % de conexões lentas (TCP) por hora do dia, com 1 série por teste
     public class GraficoComparacao : Panel
     {
-        private System.Collections.Generic.List<string> nomes = new System.Collections.Generic.List<string>();
-        private System.Collections.Generic.List<double?[]> series = new System.Collections.Generic.List<double?[]>();
+        private List<string> nomes = new List<string>();
+        private List<double?[]> series = new List<double?[]>();
         private static readonly Color[] cores = new Color[]
         {
             Color.FromArgb(196, 120, 20), Color.FromArgb(31, 95, 139), Color.FromArgb(47, 125, 79),
@@ -118,10 +119,10 @@ namespace DiagRede
         /// Replaces both lists; rotulos is kept as given and matched to the series by index for the
         /// legend.
         /// </summary>
-        public void Definir(System.Collections.Generic.List<string> rotulos, System.Collections.Generic.List<Analise> analises)
+        public void Definir(List<string> rotulos, List<Analise> analises)
         {
             nomes = rotulos;
-            series = new System.Collections.Generic.List<double?[]>();
+            series = new List<double?[]>();
             foreach (Analise a in analises)
             {
                 double?[] arr = new double?[24];
