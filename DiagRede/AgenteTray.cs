@@ -25,8 +25,7 @@ namespace DiagRede
             vida.StartPosition = FormStartPosition.Manual;
             vida.Location = new Point(-4000, -4000);
             vida.Size = new Size(1, 1);
-            var hand = vida.Handle;
-            GC.KeepAlive(hand);
+            _ = vida.Handle; // cria a janela já, para o BeginInvoke do fim
 
             icone = new NotifyIcon();
             icone.Icon = IconeNortetor();
