@@ -262,7 +262,7 @@ namespace DiagRede
             {
                 // Each finding contributes only its first line, without trailing periods and
                 // lowercased in pt-BR. They are joined with "; ".
-                partes.Add("Também foi encontrado: " + string.Join("; ", outros.Select(x => (Primeira(x.Texto)).TrimEnd('.').ToLower(pt))) + ".");
+                partes.Add("Também foi encontrado: " + string.Join("; ", outros.Select(x => Primeira(x.Texto).TrimEnd('.').ToLower(pt))) + ".");
             }
             return string.Join(" ", partes.ToArray());
         }
