@@ -449,7 +449,7 @@ namespace DiagRede
         /// </summary>
         private static string F(double v)
         {
-            return v.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+            return v.ToString("0.#", CultureInfo.InvariantCulture);
         }
     }
 
